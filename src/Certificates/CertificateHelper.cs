@@ -267,7 +267,7 @@ namespace AI.Enterprise.Utilities.Certificates
 				throw new CertificateLoadException($"Failed to load certificate: {certificatePath}. Unsupported format");
 			
 			if (privateKeyPath != null && !File.Exists(privateKeyPath))
-				throw new CertificateLoadException($"Failed to load private key: {certificatePath}. File doesn't exist");
+				throw new CertificateLoadException($"Failed to load private key: {privateKeyPath}. File doesn't exist");
 
 			// With a null key path, the key is read from the certificate file itself. An empty
 			// password picks the unencrypted PEM reader.
