@@ -48,7 +48,7 @@ namespace AI.Enterprise.Utilities.Example
 					CertificateCryptoHelper.EncryptString(arguments[1], arguments[0], StoreLocation.CurrentUser, StoreName.My);
 					break;
 				case "decrypt":
-					CertificateCryptoHelper.DecryptString(arguments[1], arguments[0], StoreLocation.CurrentUser, StoreName.My);
+					Console.WriteLine(CertificateCryptoHelper.DecryptString(arguments[1], arguments[0], StoreLocation.CurrentUser, StoreName.My));
 					break;
 				default:
 					throw new ArgumentException($"Unknown command: {options.Command}");

@@ -1,8 +1,8 @@
 /*
  * Encrypts and decrypts UTF-8 text as Base64 with a certificate's RSA key, using PKCS#1 v1.5
  * padding. The certificate overloads do the work. The thumbprint overloads find the certificate in
- * a store, call them with the first match, print the result to the console and dispose of every
- * certificate they found.
+ * a store, call them with the first match and dispose of every certificate they found; encryption
+ * also prints its result to the console.
  */
 using System;
 using System.Text;
@@ -83,7 +83,6 @@ namespace AI.Enterprise.Utilities.Certificates
 
 			var decrypted = DecryptString(certCollection[0], value);
 
-			Console.WriteLine(decrypted);
 			foreach (var cert in certCollection)
 			{
 				cert.Dispose();

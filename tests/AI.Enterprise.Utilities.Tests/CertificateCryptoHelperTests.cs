@@ -2,6 +2,7 @@
  * Encrypting and decrypting text with a certificate, given directly or found by thumbprint.
  */
 using System;
+using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using AI.Enterprise.Utilities.Certificates;
 using Xunit;
@@ -28,8 +29,20 @@ namespace AI.Enterprise.Utilities.Tests
 			var thumbprint = entry.Certificate.Thumbprint;
 
 			var encrypted = CertificateCryptoHelper.EncryptString("secret text", thumbprint, StoreLocation.CurrentUser, StoreName.My);
+			var output = new StringWriter();
+			var console = Console.Out;
+			Console.SetOut(output);
 
-			Assert.Equal("secret text", CertificateCryptoHelper.DecryptString(encrypted, thumbprint, StoreLocation.CurrentUser, StoreName.My));
+			try
+			{
+				Assert.Equal("secret text", CertificateCryptoHelper.DecryptString(encrypted, thumbprint, StoreLocation.CurrentUser, StoreName.My));
+			}
+			finally
+			{
+				Console.SetOut(console);
+			}
+
+			Assert.DoesNotContain("secret text", output.ToString());
 		}
 
 		[Fact]
