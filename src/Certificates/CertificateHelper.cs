@@ -13,7 +13,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using AI.Enterprise.Utilities.Exceptions;
-using X509Certificate2Collection = System.Security.Cryptography.X509Certificates.X509Certificate2Collection;
 
 namespace AI.Enterprise.Utilities.Certificates
 {
