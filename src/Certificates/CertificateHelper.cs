@@ -213,8 +213,7 @@ namespace AI.Enterprise.Utilities.Certificates
 
 				foreach (var usage in enhancedKeyUsages)
 				{
-					var oid = (Oid)usage;
-					if (oid.Value.Equals(ServerAuthenticationOid, StringComparison.Ordinal))
+					if (usage.Value.Equals(ServerAuthenticationOid, StringComparison.Ordinal))
 					{
 						return true;
 					}
