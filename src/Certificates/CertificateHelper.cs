@@ -164,9 +164,9 @@ namespace AI.Enterprise.Utilities.Certificates
 			// root was found, so null is returned.
 			var rootCert = chain.ChainElements[chain.ChainElements.Count - 1];
 
-			foreach (var t in rootCert.ChainElementStatus)
+			foreach (var status in rootCert.ChainElementStatus)
 			{
-				if (t.Status == X509ChainStatusFlags.PartialChain)
+				if (status.Status == X509ChainStatusFlags.PartialChain)
 					return null;
 			}
 
