@@ -51,7 +51,7 @@ namespace AI.Enterprise.Utilities
 					return (KeysFileNamesMapping[key], sign);
 			}
 
-			throw new Exception($"Private and public key match not found.");
+			throw new Exception("Private and public key match not found.");
 		}
 
 		/// <summary>
